@@ -2,7 +2,7 @@ using CaltaTor.FlashProgrammer;
 using CaltaTor.FlashProgrammer.Api;
 using CaltaTor.FlashProgrammer.CommandLine;
 using CaltaTor.FlashProgrammer.DataType;
-using CaltaTor.FlashProgrammer.RFP.CLI.CommandLine;
+using static CaltaTor.FlashProgrammer.RFP.CLI.CommandLine;
 using System;
 using System.Collections.Generic;
 using System.Linq;

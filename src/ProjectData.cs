@@ -228,7 +228,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
 
         public readonly struct ReadInfo
         {
-            public ReadInfo(uint address, int size, string fileName)
+            public ReadInfo(uint address, int size, string fileName = "")
             {
                 Address = address;
                 Size = size;
