@@ -164,10 +164,6 @@ namespace CaltaTor.FlashProgrammer.Api
 
         public void SetOption(OptionDataType type, byte[] data)
         {
-            if (data == null)
-            {
-                throw new RfpException(ApiErrorCode.InvalidParameter, "No option data: " + type);
-            }
             options[type] = data.ToArray();
         }
 
@@ -197,7 +193,7 @@ namespace CaltaTor.FlashProgrammer.Api
 
         public void SetSecureLoaderPassword(int size, byte[] keyPassword, byte[] macPassword)
         {
-            if (size <= 0 || keyPassword == null || macPassword == null || keyPassword.Length != size || macPassword.Length != size)
+            if (keyPassword.Length != size || macPassword.Length != size)
             {
                 throw new RfpException(ApiErrorCode.InvalidParameter, $"The secure loader passwords must be {size} bytes each");
             }

@@ -49,6 +49,6 @@ namespace CaltaTor.FlashProgrammer.FileFormat
         public ModeEntryType GetEntryType(string deviceCode) => Enum.Parse<ModeEntryType>((string)Device(deviceCode).Attribute("Entry")!);
 
         private XElement Device(string deviceCode) =>
-            devices.First(s => string.Equals((string)s.Attribute("Code"), deviceCode, StringComparison.OrdinalIgnoreCase));
+            devices.First(s => string.Equals((string?)s.Attribute("Code"), deviceCode, StringComparison.OrdinalIgnoreCase));
     }
 }
