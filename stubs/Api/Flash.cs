@@ -125,7 +125,7 @@ namespace CaltaTor.FlashProgrammer.Api
                 throw new RfpException(ApiErrorCode.ToolError, "Tool not found: " + toolName);
             }
             model = DeviceModel.Get(deviceType);
-            deviceInfo = model.CreateDeviceInfo();
+            deviceInfo = model.Info;
             this.deviceType = deviceType;
             device = null;
             deviceInfoRead = false;
@@ -265,14 +265,14 @@ namespace CaltaTor.FlashProgrammer.Api
         {
             RequireConnected();
             Send("GET DEVICE INFO");
-            Recv($"{Model.DeviceName} ({Model.DeviceCode}), boot firmware V{Model.BootFirmware}");
+            Recv($"{Model.Info.DeviceName} ({Model.DeviceCode}), boot firmware V{Model.BootFirmware}");
             deviceInfoRead = true;
         }
 
         public IEnumerable<string> GetSignatureMessage()
         {
             var m = Model;
-            return new[] { "Device Name: " + m.DeviceName, "Device Code: " + m.DeviceCode, "Boot Firmware: V" + m.BootFirmware };
+            return new[] { "Device Name: " + m.Info.DeviceName, "Device Code: " + m.DeviceCode, "Boot Firmware: V" + m.BootFirmware };
         }
 
         public IEnumerable<string> GetMemorySizeMessage()
@@ -326,7 +326,7 @@ namespace CaltaTor.FlashProgrammer.Api
         public void BlankCheck(AddressRange range, out bool blank)
         {
             var dev = RequireConnected();
-            if (!Model.SupportsRangeBlankCheck)
+            if (!Model.Info.SupportsRangeBlankCheck)
             {
                 throw new RfpException(ApiErrorCode.NotSupported, "Range blank check is not supported by the device");
             }
@@ -470,7 +470,7 @@ namespace CaltaTor.FlashProgrammer.Api
         public void SwasRecover()
         {
             var dev = RequireConnected();
-            if (!Model.HasSwasRecover)
+            if (!Model.Info.HasSwasRecover)
             {
                 throw new RfpException(ApiErrorCode.NotSupported, "SWAS recovery is not supported by the device");
             }
@@ -521,7 +521,7 @@ namespace CaltaTor.FlashProgrammer.Api
             {
                 buffer.SetOption(option.Key, option.Value.ToArray());
             }
-            if (Model.HasTrustZone)
+            if (Model.Info.HasTrustZone)
             {
                 buffer.SetOption(OptionDataType.DLM, ((uint)dev.DlmState).UIntToByte());
             }
@@ -610,7 +610,7 @@ namespace CaltaTor.FlashProgrammer.Api
         /// <summary>Shows the checksum of each range, or with unify one checksum over all the ranges.</summary>
         private void Checksums(string label, SumTypes type, AddressRange[] ranges, bool unify, Func<AddressRange[], uint> calculate)
         {
-            if (!Model.Checksums.Contains(type))
+            if (!Model.Info.SupportsChecksumTypes.Contains(type))
             {
                 throw new RfpException(ApiErrorCode.NotSupported, "Checksum type not supported by the device: " + SumName(type));
             }
@@ -637,7 +637,7 @@ namespace CaltaTor.FlashProgrammer.Api
 
         private void CheckOption(StandInDevice dev, OptionDataType type, byte[] value)
         {
-            if (!Model.Options.Contains(type))
+            if (!Model.Info.SupportedFlashOptions.Contains(type))
             {
                 throw new RfpException(ApiErrorCode.NotSupported, "Flash option not supported by the device: " + type.DisplayName());
             }
@@ -707,7 +707,7 @@ namespace CaltaTor.FlashProgrammer.Api
 
         private void RequireTrustZone()
         {
-            if (!Model.HasTrustZone)
+            if (!Model.Info.HasTrustZone)
             {
                 throw new RfpException(ApiErrorCode.NotSupported, "DLM state is not supported by the device");
             }

@@ -10,19 +10,12 @@ using CaltaTor.FlashProgrammer.DataType;
 namespace CaltaTor.FlashProgrammer.Api
 {
     /// <summary>What a stand-in device is: its memory map, options, checksums, clock and speeds.</summary>
+    /// <summary>What a stand-in device is: what it reports as DeviceInfo, and its code, clock and speeds.</summary>
     internal sealed class DeviceModel
     {
-        public string DeviceName { get; init; } = "";
+        public DeviceInfo Info { get; init; } = new DeviceInfo();
         public string DeviceCode { get; init; } = "";
         public string BootFirmware { get; init; } = "";
-        public MemoryAreaInfo[] Areas { get; init; } = Array.Empty<MemoryAreaInfo>();
-        public OptionDataType[] Options { get; init; } = Array.Empty<OptionDataType>();
-        public SumTypes[] Checksums { get; init; } = Array.Empty<SumTypes>();
-        public SumTypes DefaultChecksum { get; init; }
-        public bool HasTrustZone { get; init; }
-        public bool SupportsRangeBlankCheck { get; init; }
-        public bool SupportsUserKey { get; init; }
-        public bool HasSwasRecover { get; init; }
         public bool ClockSetupRequired { get; init; }
         public bool HasRangeInputClock { get; init; }
         public int MinInputClock { get; init; }
@@ -33,21 +26,7 @@ namespace CaltaTor.FlashProgrammer.Api
         /// <summary>The speed of the first contact; 0 when the device has none.</summary>
         public int DefaultInitialBaudrate { get; init; }
 
-        public DeviceInfo CreateDeviceInfo() => new DeviceInfo
-        {
-            DeviceName = DeviceName,
-            Memory = new MemoryInfo(Areas),
-            SupportedFlashOptions = Options,
-            DefaultChecksumType = DefaultChecksum,
-            SupportsChecksumTypes = Checksums,
-            HasTrustZone = HasTrustZone,
-            HasTrustZoneType1 = false,
-            SupportsReadCommand = true,
-            SupportsBlankCheck = true,
-            SupportsRangeBlankCheck = SupportsRangeBlankCheck,
-            SupportsUserKey = SupportsUserKey,
-            HasSwasRecover = HasSwasRecover,
-        };
+        public IReadOnlyList<MemoryAreaInfo> Areas => Info.Memory.Areas;
 
         public static DeviceModel Get(DeviceType type)
         {
@@ -63,22 +42,25 @@ namespace CaltaTor.FlashProgrammer.Api
             {
                 return new DeviceModel
                 {
-                    DeviceName = "EXRX stand-in",
+                    Info = new DeviceInfo
+                    {
+                        DeviceName = "EXRX stand-in",
+                        Memory = Memory(
+                            new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0xFFFC0000, 0xFFFFFFFF), 0x80, 0x2000),
+                            new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x00100000, 0x00107FFF), 4, 0x400)),
+                        SupportedFlashOptions = new[]
+                        {
+                            OptionDataType.OptionByte, OptionDataType.OptionByteEx, OptionDataType.Id1,
+                            OptionDataType.Protect, OptionDataType.LockBit, OptionDataType.Otp,
+                        },
+                        SupportsChecksumTypes = new[] { SumTypes.CRC, SumTypes.ADD16 },
+                        DefaultChecksumType = SumTypes.CRC,
+                        SupportsReadCommand = true,
+                        SupportsBlankCheck = true,
+                        SupportsRangeBlankCheck = true,
+                    },
                     DeviceCode = "EXRX-0200",
                     BootFirmware = "2.10",
-                    Areas = new[]
-                    {
-                        new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0xFFFC0000, 0xFFFFFFFF), 0x80, 0x2000),
-                        new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x00100000, 0x00107FFF), 4, 0x400),
-                    },
-                    Options = new[]
-                    {
-                        OptionDataType.OptionByte, OptionDataType.OptionByteEx, OptionDataType.Id1,
-                        OptionDataType.Protect, OptionDataType.LockBit, OptionDataType.Otp,
-                    },
-                    Checksums = new[] { SumTypes.CRC, SumTypes.ADD16 },
-                    DefaultChecksum = SumTypes.CRC,
-                    SupportsRangeBlankCheck = true,
                     ClockSetupRequired = true,
                     HasRangeInputClock = true,
                     MinInputClock = 8000000,
@@ -91,29 +73,32 @@ namespace CaltaTor.FlashProgrammer.Api
             {
                 return new DeviceModel
                 {
-                    DeviceName = "EXRA stand-in",
+                    Info = new DeviceInfo
+                    {
+                        DeviceName = "EXRA stand-in",
+                        Memory = Memory(
+                            new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0003FFFF), 0x80, 0x2000),
+                            new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x08000000, 0x08001FFF), 4, 0x40)),
+                        SupportedFlashOptions = new[]
+                        {
+                            OptionDataType.AccessWindow, OptionDataType.AccessWindowFlags, OptionDataType.Protect, OptionDataType.Id1,
+                            OptionDataType.DLM, OptionDataType.Boundary, OptionDataType.SecKey, OptionDataType.NonSecKey,
+                            OptionDataType.RmaKey, OptionDataType.AL1Key, OptionDataType.AL2Key, OptionDataType.ReadProtection,
+                            OptionDataType.ReadProtectionFlags, OptionDataType.ExtraOption, OptionDataType.ExtraOptionFlags,
+                            OptionDataType.OptionLockBit, OptionDataType.ArcConfig, OptionDataType.OemRootKey,
+                            OptionDataType.OemRootKeyFlags, OptionDataType.KeyCertificate, OptionDataType.CodeCertificate,
+                            OptionDataType.EFuse,
+                        },
+                        SupportsChecksumTypes = new[] { SumTypes.CRC },
+                        DefaultChecksumType = SumTypes.CRC,
+                        HasTrustZone = true,
+                        SupportsReadCommand = true,
+                        SupportsBlankCheck = true,
+                        SupportsRangeBlankCheck = true,
+                        SupportsUserKey = true,
+                    },
                     DeviceCode = "EXRA-0400",
                     BootFirmware = "1.20",
-                    Areas = new[]
-                    {
-                        new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0003FFFF), 0x80, 0x2000),
-                        new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x08000000, 0x08001FFF), 4, 0x40),
-                    },
-                    Options = new[]
-                    {
-                        OptionDataType.AccessWindow, OptionDataType.AccessWindowFlags, OptionDataType.Protect, OptionDataType.Id1,
-                        OptionDataType.DLM, OptionDataType.Boundary, OptionDataType.SecKey, OptionDataType.NonSecKey,
-                        OptionDataType.RmaKey, OptionDataType.AL1Key, OptionDataType.AL2Key, OptionDataType.ReadProtection,
-                        OptionDataType.ReadProtectionFlags, OptionDataType.ExtraOption, OptionDataType.ExtraOptionFlags,
-                        OptionDataType.OptionLockBit, OptionDataType.ArcConfig, OptionDataType.OemRootKey,
-                        OptionDataType.OemRootKeyFlags, OptionDataType.KeyCertificate, OptionDataType.CodeCertificate,
-                        OptionDataType.EFuse,
-                    },
-                    Checksums = new[] { SumTypes.CRC },
-                    DefaultChecksum = SumTypes.CRC,
-                    HasTrustZone = true,
-                    SupportsRangeBlankCheck = true,
-                    SupportsUserKey = true,
                     Speeds = new[] { 115200, 1000000, 4000000 },
                     DefaultBaudrate = 1000000,
                 };
@@ -122,23 +107,26 @@ namespace CaltaTor.FlashProgrammer.Api
             {
                 return new DeviceModel
                 {
-                    DeviceName = "EXRH stand-in",
+                    Info = new DeviceInfo
+                    {
+                        DeviceName = "EXRH stand-in",
+                        Memory = Memory(
+                            new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0003FFFF), 0x100, 0x2000),
+                            new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0xFF200000, 0xFF207FFF), 4, 0x40)),
+                        SupportedFlashOptions = new[]
+                        {
+                            OptionDataType.OptionByte, OptionDataType.OptionByteEx, OptionDataType.Id1, OptionDataType.Cfpw,
+                            OptionDataType.Dfpw, OptionDataType.Protect, OptionDataType.LockBit, OptionDataType.Otp,
+                        },
+                        SupportsChecksumTypes = new[] { SumTypes.CRC, SumTypes.ADD16 },
+                        DefaultChecksumType = SumTypes.CRC,
+                        SupportsReadCommand = true,
+                        SupportsBlankCheck = true,
+                        SupportsRangeBlankCheck = true,
+                        HasSwasRecover = true,
+                    },
                     DeviceCode = "EXRH-0500",
                     BootFirmware = "1.05",
-                    Areas = new[]
-                    {
-                        new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0003FFFF), 0x100, 0x2000),
-                        new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0xFF200000, 0xFF207FFF), 4, 0x40),
-                    },
-                    Options = new[]
-                    {
-                        OptionDataType.OptionByte, OptionDataType.OptionByteEx, OptionDataType.Id1, OptionDataType.Cfpw,
-                        OptionDataType.Dfpw, OptionDataType.Protect, OptionDataType.LockBit, OptionDataType.Otp,
-                    },
-                    Checksums = new[] { SumTypes.CRC, SumTypes.ADD16 },
-                    DefaultChecksum = SumTypes.CRC,
-                    SupportsRangeBlankCheck = true,
-                    HasSwasRecover = true,
                     ClockSetupRequired = true,
                     MinInputClock = 16000000,
                     MaxInputClock = 16000000,
@@ -151,21 +139,26 @@ namespace CaltaTor.FlashProgrammer.Api
 
         private static DeviceModel Rl78(string name, string code, params OptionDataType[] options) => new DeviceModel
         {
-            DeviceName = name,
+            Info = new DeviceInfo
+            {
+                DeviceName = name,
+                Memory = Memory(
+                    new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0000FFFF), 4, 0x400),
+                    new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x000F1000, 0x000F1FFF), 1, 0x100)),
+                SupportedFlashOptions = options,
+                SupportsChecksumTypes = new[] { SumTypes.ADD16 },
+                DefaultChecksumType = SumTypes.ADD16,
+                SupportsReadCommand = true,
+                SupportsBlankCheck = true,
+            },
             DeviceCode = code,
             BootFirmware = "3.02",
-            Areas = new[]
-            {
-                new MemoryAreaInfo(AreaType.CodeFlash, "Code Flash", new AddressRange(0x00000000, 0x0000FFFF), 4, 0x400),
-                new MemoryAreaInfo(AreaType.DataFlash, "Data Flash", new AddressRange(0x000F1000, 0x000F1FFF), 1, 0x100),
-            },
-            Options = options,
-            Checksums = new[] { SumTypes.ADD16 },
-            DefaultChecksum = SumTypes.ADD16,
             Speeds = new[] { 115200, 250000, 500000, 1000000 },
             DefaultBaudrate = 115200,
             DefaultInitialBaudrate = 115200,
         };
+
+        private static MemoryInfo Memory(params MemoryAreaInfo[] areas) => new MemoryInfo(areas);
     }
 
     /// <summary>
@@ -240,7 +233,7 @@ namespace CaltaTor.FlashProgrammer.Api
                 DlmState = CanonicalName(DlmState),
                 Options = Options.OrderBy(s => s.Key).ToDictionary(s => CanonicalName(s.Key), s => Convert.ToHexString(s.Value)),
             };
-            for (var i = 0; i < model.Areas.Length; i++)
+            for (var i = 0; i < model.Areas.Count; i++)
             {
                 var area = model.Areas[i];
                 var bytes = memory[i];
@@ -310,7 +303,7 @@ namespace CaltaTor.FlashProgrammer.Api
 
         private bool TryLocate(uint address, out int area, out int offset)
         {
-            for (area = 0; area < model.Areas.Length; area++)
+            for (area = 0; area < model.Areas.Count; area++)
             {
                 if (model.Areas[area].Range.Contains(address))
                 {
