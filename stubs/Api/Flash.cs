@@ -540,7 +540,8 @@ namespace CaltaTor.FlashProgrammer.Api
             VerifyData(dev, buffer, list, false);
         }
 
-        public void Dispose() { }
+        /// <summary>Ends a session that is still open, as Close does with the target reset.</summary>
+        public void Dispose() => Close(CloseType.NormalClose);
 
         #region Steps
 

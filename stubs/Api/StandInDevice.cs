@@ -9,7 +9,6 @@ using CaltaTor.FlashProgrammer.DataType;
 
 namespace CaltaTor.FlashProgrammer.Api
 {
-    /// <summary>What a stand-in device is: its memory map, options, checksums, clock and speeds.</summary>
     /// <summary>What a stand-in device is: what it reports as DeviceInfo, and its code, clock and speeds.</summary>
     internal sealed class DeviceModel
     {
