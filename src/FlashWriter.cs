@@ -592,7 +592,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
 
                 // Range of AddressRange supports range blank check is only in it A byte size + A block size
                 // In particular, MFA blank check is expected to extend to the entire block.
-                foreach (var range in ranges.AlignWriteUnit(flash.Device))
+                foreach (var range in ranges.AlignWriteUnit(flash.Device).AlignEraseUnit(flash.Device))
                 {
                     Terminal.Write(Messages.RangeLogMessage(flash, range) + ": ");
 

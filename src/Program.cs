@@ -259,7 +259,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
 
         /// <summary>
         /// Only an InvalidAddress error is handled here; any other RfpException from the area check
-        /// is swallowed and the run continues.
+        /// is passed on and stops the run.
         /// </summary>
         internal static void CheckAreaOver(Flash flash, HexBuffer writeData, ProjectData project)
         {
@@ -286,6 +286,10 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
                     {
                         throw new ArgumentException("Specified file exceeds the flash memory size of target device (use -nocheck-range)");
                     }
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
@@ -343,9 +347,9 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
                             throw new ArgumentException("No data specified");
                         }
                         Terminal.WriteLine("Save file: " + project.OutputFile.FileName);
-                        // The file is saved with the Append flag and the run ends without
+                        // The file is overwritten, not appended to, and the run ends without
                         // contacting any tool.
-                        writeData.SaveFile(project.OutputFile.FileName, project.OutputFile.FileType, SaveFileFlags.Append);
+                        writeData.SaveFile(project.OutputFile.FileName, project.OutputFile.FileType, SaveFileFlags.ForceOverwrited);
                         return ExitCode.Success;
                     }
                 }

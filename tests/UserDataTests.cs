@@ -21,6 +21,9 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI.Tests
             Assert.Equal(new byte[] { 1, 2, 0x77, 0x88 }, ReadFile(output, 0, 4));
             Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD }, ReadFile(output, 0x100, 4));
             Assert.Equal(new byte[] { 0x11, 0x22, 0xFF }, ReadFile(output, 0x200, 3));
+
+            Ok("-d", "EX-RA", "-output-file", "hex", output, "-data", "0", "55");
+            Assert.Equal(new byte[] { 0x55, 0xFF }, ReadFile(output, 0, 2));
         }
 
         [Fact]

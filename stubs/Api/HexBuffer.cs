@@ -66,26 +66,23 @@ namespace CaltaTor.FlashProgrammer.Api
 
         public void SaveFile(string fileName, FileType fileType, SaveFileFlags flags)
         {
-            var extension = fileType switch
-            {
-                FileType.Hex => ".hex",
-                FileType.Srec => ".mot",
-                FileType.Rpi => ".rpi",
-                _ => throw new RfpException(ApiErrorCode.InvalidParameter, "Unsupported file type: " + fileType),
-            };
-            if (flags == SaveFileFlags.Append && !Path.HasExtension(fileName))
-            {
-                fileName += extension;
-            }
             var lines = fileType switch
             {
                 FileType.Hex => SaveIntelHex(),
                 FileType.Srec => SaveSrec(Path.GetFileName(fileName)),
-                _ => SaveImage(),
+                FileType.Rpi => SaveImage(),
+                _ => throw new RfpException(ApiErrorCode.InvalidParameter, "Unsupported file type: " + fileType),
             };
             try
             {
-                File.WriteAllLines(fileName, lines);
+                if (flags == SaveFileFlags.Append)
+                {
+                    File.AppendAllLines(fileName, lines);
+                }
+                else
+                {
+                    File.WriteAllLines(fileName, lines);
+                }
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
