@@ -144,7 +144,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
         #region 操作した物を読みだす
 
         // 消去領域 + 書き込み領域 + ビット操作取得
-        // Erase area + write area + bit operation acquisition  // 消去領域 + 書き込み領域 + ビット操作取得
+        // Erase area + write area + bit operation acquisition
 
         // WriteのAuto Procedureの時に使われる
         #region  フラッシュの書き込み領域を取得
@@ -515,7 +515,6 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
                 try
                 {
                     // (!) Important: Suppresses the firing of related information events.
-                    // 为了避免阅读过程显示的消息烦恼而抑制消息表示
                     flash.SuppressInformationEvent = true;
 
                     currentState = flash.ReadState();
@@ -613,7 +612,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
                 foreach (var area in flash.Device.Memory.GetAreaTypes(ranges))
                 {
                     Terminal.Write(Messages.RangeLogMessage(flash, area) + ": ");
-                    flash.BlankCheck(area, out var blank, out var complete);
+                    flash.BlankCheck(area, out var blank, out _);
 
                     if (!blank)
                     {
@@ -770,7 +769,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
 
         #region システムイレイズ
         // SetOption、connect後に実行
-        // Run after SetOption and connect   (在 SetOption 和 connect 之后运行)
+        // Run after SetOption and connect
         public static void EraseChip(Flash flash)
         {
             // Erases every area, regardless of the include and exclude ranges.
@@ -901,7 +900,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
         #region フラッシュオプションのReadをコンソールで行う関数群
 
         // フラッシュオプションをRead
-        // Read flash options    // 读取闪存选项
+        // Read flash options
         private static void ReadFlashOptions(Flash flash)
         {
             using (var hexBuffer = new HexBuffer())
@@ -1048,9 +1047,9 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
         {
             var strings = new List<string>();
 
-            if (readBuffer.GetOption(type, out uint flag_))
+            if (readBuffer.GetOption(type, out uint value))
             {
-                var flag = (T)(object)flag_;
+                var flag = (T)(object)value;
                 strings.AddRange(commandLineParameters.Where(s => flag.HasFlag(s.Value)).Select(s => s.Key));
             }
             if (strings.Any())
@@ -1070,9 +1069,9 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
         private static void WriteFlashOptionStringState<T>(HexBuffer readBuffer, OptionDataType type, IReadOnlyDictionary<string, T> commandLineParameters)
             where T : Enum
         {
-            if (readBuffer.GetOption(type, out uint flag_))
+            if (readBuffer.GetOption(type, out uint value))
             {
-                var flag = (T)(object)flag_;
+                var flag = (T)(object)value;
                 var strings = commandLineParameters.Where(s => flag.HasFlag(s.Value)).Select(s => s.Key).ToArray();
                 if (strings.Any())
                 {
