@@ -995,24 +995,24 @@ internal static class CommandLine
 			throw new ArgumentException(Messages.Cli.InvalidDataSize(Names.MacPassword));
 		}
 
-		foreach (var writeRead32 in parser.ReadOptionParameters(Names.Write32))
+		foreach (var write32Parameters in parser.ReadOptionParameters(Names.Write32))
 		{
-			var write32 = new ProjectData.Write32Info(writeRead32[0].ToAddress(), writeRead32[1].ToUIntArray());
+			var write32 = new ProjectData.Write32Info(write32Parameters[0].ToAddress(), write32Parameters[1].ToUIntArray());
 			// Rejects writes whose end address passes the 32-bit address space.
 			if (write32.EndAddress > 0xFFFFFFFF)
 			{
-				throw new ArgumentException(Messages.Cli.InvalidDataSize(writeRead32[1]));
+				throw new ArgumentException(Messages.Cli.InvalidDataSize(write32Parameters[1]));
 			}
 			result.Write32.Add(write32);
 		}
 		foreach (var writeBit in parser.ReadOptionParameters(Names.WriteBit))
 		{
-			var write8 = new ProjectData.WriteBitInfo(writeBit[0].ToAddress(), writeBit[1].ToInteger(), writeBit[2]);
-			if (write8.EndAddress > 0xFFFFFFFF)
+			var writeBitInfo = new ProjectData.WriteBitInfo(writeBit[0].ToAddress(), writeBit[1].ToInteger(), writeBit[2]);
+			if (writeBitInfo.EndAddress > 0xFFFFFFFF)
 			{
 				throw new ArgumentException(Messages.Cli.InvalidDataSize(writeBit[2]));
 			}
-			result.WriteBit.Add(write8);
+			result.WriteBit.Add(writeBitInfo);
 		}
 
 		return result;

@@ -325,7 +325,7 @@ namespace CaltaTor.FlashProgrammer.RFP.CLI
                 {
                     // The shift is done on a long so that a 32-bit field does not overflow:
                     // BitSize 3 at startPos 5 gives the mask 0xE0.
-                    BitMask = ((uint)((1L << BitSize) - 1) & 0xFFFFFFFF) << startPos;
+                    BitMask = (uint)((1L << BitSize) - 1) << startPos;
                     // A string with a character other than 0 or 1 makes the conversion throw, and
                     // it is reported as an invalid value.
                     BitData = Convert.ToUInt32(bitDataString, 2) << startPos;
